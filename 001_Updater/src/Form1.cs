@@ -171,6 +171,7 @@ namespace Updater
                     }
                 }
                 lblDetail.Text = deleted ? "Ancien supprimé" : "Impossible de supprimer (verrouillé ?)";
+                Application.DoEvents();
                 // The update stops here if the old file is still present, because File.Move throws
                 // when the destination already exists.
                 if (!deleted) return;
