@@ -146,6 +146,7 @@ namespace Patcher
                             Dispatcher.Invoke(() =>
                                 MessageBox.Show($"Impossible de créer le dossier maj :\n{dirEx.Message}",
                                     "Erreur dossier", MessageBoxButton.OK, MessageBoxImage.Error));
+                            await LoadPatchListAsync();
                             return;
                         }
                     }
@@ -196,6 +197,7 @@ namespace Patcher
                                 $"{(downloadEx.InnerException != null ? "Détail : " + downloadEx.InnerException.Message : "")}",
                                 "Erreur téléchargement", MessageBoxButton.OK, MessageBoxImage.Error);
                         });
+                        await LoadPatchListAsync();
                         return;
                     }
 
@@ -207,6 +209,7 @@ namespace Patcher
                                 $"Le fichier n'a PAS été créé après téléchargement :\n{newPatcherPath}",
                                 "Échec téléchargement", MessageBoxButton.OK, MessageBoxImage.Error);
                         });
+                        await LoadPatchListAsync();
                         return;
                     }
 
