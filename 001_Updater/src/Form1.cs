@@ -61,7 +61,7 @@ namespace Updater
         }
 
         /// <summary>
-        /// The whole update runs on the UI thread inside Load, so the labels repaint only through
+        /// The whole update runs on the UI thread inside Shown, so the labels repaint only through
         /// DoEvents or once the handler returns.
         /// </summary>
         private void Form1_Load(object sender, EventArgs e)
@@ -117,7 +117,7 @@ namespace Updater
 
         /// <summary>
         /// The steps run in order: kill, delete, move, restart. Each step's expected failure is
-        /// reported here and returns without throwing, so Load's catch sees only unexpected errors.
+        /// reported here and returns without throwing, so Shown's catch sees only unexpected errors.
         /// </summary>
         private void PerformUpdate(string newPath, string oldPath)
         {
