@@ -35,13 +35,23 @@ namespace Tests
         {
             Directory.CreateDirectory(Path.Combine(dir, "maj"));
             File.WriteAllText(NewPatcherExe, NewPatcher);
-            using (Process chmod = Start("chmod", "+x " + NewPatcherExe)) chmod.WaitForExit();
+            Run("chmod", "+x " + NewPatcherExe);
         }
 
         private Process Start(string fileName, string arguments)
         {
             // Started from another folder: the Updater works on its own.
             return Process.Start(new ProcessStartInfo(fileName, arguments) { WorkingDirectory = "/" });
+        }
+
+        private Process StartUpdater()
+        {
+            return Start("mono", Path.Combine(dir, "Updater.exe"));
+        }
+
+        private void Run(string fileName, string arguments)
+        {
+            using (Process process = Start(fileName, arguments)) process.WaitForExit();
         }
 
         [Fact]
@@ -51,7 +61,7 @@ namespace Tests
             string sleeper = Path.Combine(Directory.CreateDirectory(Path.Combine(dir, "other")).FullName, "Patcher");
             File.Copy("/bin/sleep", sleeper);
             using (Process running = Start(sleeper, "300"))
-            using (Process updater = Start("mono", Path.Combine(dir, "Updater.exe")))
+            using (Process updater = StartUpdater())
             {
                 Assert.True(updater.WaitForExit(60000), "the Updater did not exit");
                 Assert.True(running.WaitForExit(5000), "the running Patcher was not ended");
@@ -65,7 +75,7 @@ namespace Tests
         [Fact]
         public void U2_WithoutAnUpdateThePatcherStaysAndTheDialogStaysOpen()
         {
-            using (Process updater = Start("mono", Path.Combine(dir, "Updater.exe")))
+            using (Process updater = StartUpdater())
             {
                 bool exited = updater.WaitForExit(8000);
                 if (!exited) updater.Kill();
@@ -80,15 +90,15 @@ namespace Tests
         {
             WriteNewPatcher();
             // Root may delete any file; an immutable one it may not.
-            using (Process chattr = Start("chattr", "+i " + PatcherExe)) chattr.WaitForExit();
+            Run("chattr", "+i " + PatcherExe);
             try
             {
-                using (Process updater = Start("mono", Path.Combine(dir, "Updater.exe")))
+                using (Process updater = StartUpdater())
                     Assert.True(updater.WaitForExit(60000), "the Updater did not exit");
             }
             finally
             {
-                using (Process chattr = Start("chattr", "-i " + PatcherExe)) chattr.WaitForExit();
+                Run("chattr", "-i " + PatcherExe);
             }
 
             Assert.Equal(OldPatcher, File.ReadAllText(PatcherExe));
