@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using Xunit;
 
 namespace Tests
@@ -54,6 +55,23 @@ namespace Tests
             using (Process process = Start(fileName, arguments)) process.WaitForExit();
         }
 
+        /// <summary>
+        /// Asks xwininfo, for up to ten seconds, whether the dialog's window is mapped on the display.
+        /// </summary>
+        private static bool DialogIsOnScreen()
+        {
+            for (int i = 0; i < 40; i++)
+            {
+                var info = new ProcessStartInfo("xwininfo") { RedirectStandardOutput = true, RedirectStandardError = true };
+                info.ArgumentList.Add("-name");
+                info.ArgumentList.Add("Mise à jour du launcher");
+                using (Process xwininfo = Process.Start(info))
+                    if (xwininfo.StandardOutput.ReadToEnd().Contains("IsViewable")) return true;
+                Thread.Sleep(250);
+            }
+            return false;
+        }
+
         [Fact]
         public void U1_ReplacesEndsAndRestartsThePatcher()
         {
@@ -63,6 +81,7 @@ namespace Tests
             using (Process running = Start(sleeper, "300"))
             using (Process updater = StartUpdater())
             {
+                Assert.True(DialogIsOnScreen(), "the dialog was not shown during the update");
                 Assert.True(updater.WaitForExit(60000), "the Updater did not exit");
                 Assert.True(running.WaitForExit(5000), "the running Patcher was not ended");
             }
