@@ -84,9 +84,10 @@ namespace Updater
                 return;
             }
 
+            bool updated = false;
             try
             {
-                PerformUpdate(newPath, oldPath);
+                updated = PerformUpdate(newPath, oldPath);
             }
             catch (Exception ex)
             {
@@ -107,9 +108,12 @@ namespace Updater
             finally
             {
                 // The finally block runs on success and on failure, so the dialog always closes
-                // five seconds later.
-                lblStatus.Text = "Mise à jour terminée";
-                lblDetail.Text = "Le launcher va redémarrer...";
+                // five seconds later; only a finished update says so, a failure keeps its message.
+                if (updated)
+                {
+                    lblStatus.Text = "Mise à jour terminée";
+                    lblDetail.Text = "Le launcher va redémarrer...";
+                }
                 Thread.Sleep(5000);
                 Application.Exit();
             }
@@ -117,9 +121,10 @@ namespace Updater
 
         /// <summary>
         /// The steps run in order: kill, delete, move, restart. Each step's expected failure is
-        /// reported here and returns without throwing, so Shown's catch sees only unexpected errors.
+        /// reported here and returns false without throwing, so Shown's catch sees only unexpected
+        /// errors.
         /// </summary>
-        private void PerformUpdate(string newPath, string oldPath)
+        private bool PerformUpdate(string newPath, string oldPath)
         {
             lblStatus.Text = "Étape 1 : Fermeture du launcher...";
             Application.DoEvents();
@@ -144,6 +149,7 @@ namespace Updater
                     }
                 }
                 catch { }
+                finally { proc.Dispose(); }
             }
 
             lblDetail.Text = $"{killedCount} instance(s) fermée(s)";
@@ -174,7 +180,7 @@ namespace Updater
                 Application.DoEvents();
                 // The update stops here if the old file is still present, because File.Move throws
                 // when the destination already exists.
-                if (!deleted) return;
+                if (!deleted) return false;
             }
 
             lblStatus.Text = "Étape 3 : Installation du nouveau...";
@@ -207,7 +213,7 @@ namespace Updater
                 lblDetail.Text = ex.Message;
                 lblStatus.ForeColor = System.Drawing.Color.Red;
                 MessageBox.Show($"Impossible de déplacer le fichier :\n{ex.Message}", "Erreur", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                return;
+                return false;
             }
 
             lblStatus.Text = "Étape 4 : Redémarrage du launcher...";
@@ -230,7 +236,9 @@ namespace Updater
                 lblStatus.Text = "Échec redémarrage";
                 lblDetail.Text = ex.Message;
                 MessageBox.Show($"Impossible de relancer :\n{ex.Message}", "Erreur", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return false;
             }
+            return true;
         }
 
         protected override void Dispose(bool disposing)
