@@ -549,11 +549,10 @@ namespace Patcher
                                 FileName = parts[0],
                                 HashValue = parts[1].Trim().ToLowerInvariant()
                             });
+                            index++;
                         }
                     }
                     catch { }
-
-                    index++;
                 }
             }
 
@@ -616,7 +615,17 @@ namespace Patcher
                 downloadTasks.Add(DownloadSingleFileWithHttpClientAsync(fileNumber));
             }
 
-            await Task.WhenAll(downloadTasks);
+            try
+            {
+                await Task.WhenAll(downloadTasks);
+            }
+            catch
+            {
+                // Each failed file has shown its error: the version is not marked as done, and
+                // Repair is enabled to try again.
+                Dispatcher.Invoke(() => maj.IsEnabled = true);
+                return;
+            }
             StartGame();
         }
 
@@ -643,7 +652,7 @@ namespace Patcher
                         _fileProgress.Remove(fileNumber);
                         UpdateDisplayedFile();
                     }
-                    RefreshCurrentInterface(fileNumber + 1);
+                    lock (_lock) RefreshCurrentInterface(++CurrentFile);
                     return;
                 }
 
@@ -698,7 +707,7 @@ namespace Patcher
                     }
                 }
 
-                RefreshCurrentInterface(fileNumber + 1);
+                lock (_lock) RefreshCurrentInterface(++CurrentFile);
             }
             catch (Exception ex)
             {
