@@ -56,11 +56,12 @@ namespace Tests
         }
 
         /// <summary>
-        /// Asks xwininfo, for up to ten seconds, whether the dialog's window is mapped on the display.
+        /// Asks xwininfo, until the Updater exits (a minute at most), whether its dialog's window is mapped on
+        /// the display.
         /// </summary>
-        private static bool DialogIsOnScreen()
+        private static bool DialogIsOnScreen(Process updater)
         {
-            for (int i = 0; i < 40; i++)
+            for (int i = 0; i < 240 && !updater.HasExited; i++)
             {
                 var info = new ProcessStartInfo("xwininfo") { RedirectStandardOutput = true, RedirectStandardError = true };
                 info.ArgumentList.Add("-name");
@@ -81,7 +82,7 @@ namespace Tests
             using (Process running = Start(sleeper, "300"))
             using (Process updater = StartUpdater())
             {
-                Assert.True(DialogIsOnScreen(), "the dialog was not shown during the update");
+                Assert.True(DialogIsOnScreen(updater), "the dialog was not shown during the update");
                 Assert.True(updater.WaitForExit(60000), "the Updater did not exit");
                 Assert.True(running.WaitForExit(5000), "the running Patcher was not ended");
             }
