@@ -64,7 +64,7 @@ namespace Updater
         /// The whole update runs on the UI thread inside Shown, so the labels repaint only through
         /// DoEvents or once the handler returns.
         /// </summary>
-        private void Form1_Load(object sender, EventArgs e)
+        private void Form1_Shown(object sender, EventArgs e)
         {
             string exeDir = AppDomain.CurrentDomain.BaseDirectory;
             string newPath = Path.Combine(exeDir, "maj", "new_patcher.exe");
