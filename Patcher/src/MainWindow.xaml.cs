@@ -75,7 +75,7 @@ namespace Patcher
 
             if (!Directory.Exists("maj"))
             {
-                DirectoryInfo folderMaj = Directory.CreateDirectory("maj");
+                Directory.CreateDirectory("maj");
             }
 
             BtnStartGame.IsEnabled = false;
@@ -429,7 +429,6 @@ namespace Patcher
                 ProgressFile.Value = e.ProgressPercentage;
 
                 long currentBytes = e.BytesReceived;
-                long totalBytes = e.TotalBytesToReceive;
 
                 var now = DateTime.Now;
                 var timeDiff = now - lastSpeedCheck;
@@ -611,8 +610,7 @@ namespace Patcher
             
             for (int i = startFileNumber; i < LstPatchlist.Count; i++)
             {
-                int fileNumber = i;
-                downloadTasks.Add(DownloadSingleFileWithHttpClientAsync(fileNumber));
+                downloadTasks.Add(DownloadSingleFileWithHttpClientAsync(i));
             }
 
             try
@@ -907,8 +905,7 @@ namespace Patcher
 
         private void UpdateLangButton()
         {
-            var lang = Translations.Current;
-            string langName = lang.ToString();
+            string langName = Translations.Current.ToString();
             LangText.Text = langName;
 
             // Choix du drapeau
