@@ -835,8 +835,8 @@ namespace Patcher
                 BtnStartGame.IsEnabled = true;
                 maj.IsEnabled = true;
 
-                ProgressTotal.Value = 500;
-                ProgressFile.Value = 500;
+                ProgressTotal.Value = 100;
+                ProgressFile.Value = 100;
 
                 LblTotalPercent.Content = "100%";
                 LblPercentFile.Content = "100%";
