@@ -84,10 +84,14 @@ namespace Updater
                 return;
             }
 
-            bool updated = false;
             try
             {
-                updated = PerformUpdate(newPath, oldPath);
+                // Only a finished update says so; a failed step keeps its own message.
+                if (PerformUpdate(newPath, oldPath))
+                {
+                    lblStatus.Text = "Mise à jour terminée";
+                    lblDetail.Text = "Le launcher va redémarrer...";
+                }
             }
             catch (Exception ex)
             {
@@ -108,12 +112,7 @@ namespace Updater
             finally
             {
                 // The finally block runs on success and on failure, so the dialog always closes
-                // five seconds later; only a finished update says so, a failure keeps its message.
-                if (updated)
-                {
-                    lblStatus.Text = "Mise à jour terminée";
-                    lblDetail.Text = "Le launcher va redémarrer...";
-                }
+                // five seconds later.
                 Thread.Sleep(5000);
                 Application.Exit();
             }
